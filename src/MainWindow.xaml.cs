@@ -353,7 +353,9 @@ namespace Reference_View
         {
             if (e.Error != null || e.Cancelled)
             {
-                StopLoadImage();
+                StopLoadImage((WebClient)sender);
+                if (data.Images.Count > 0)
+                    ShowImage(data.IndexImage);
                 return;
             }
 
@@ -362,7 +364,7 @@ namespace Reference_View
                 //дубликат
                 if (data.Images.Where(i => hash(i.Byte) == hash(e.Result)).FirstOrDefault() != null)
                 {
-                    StopLoadImage();
+                    StopLoadImage((WebClient)sender);
                     // On a duplicate the download view was reset by ResetImage, so the current
                     // picture is shown again to restore its image and transforms.
                     ShowImage(data.IndexImage);
@@ -375,13 +377,13 @@ namespace Reference_View
 
                 ShowImage(data.Images.Count() - 1);
 
-                StopLoadImage();
+                StopLoadImage((WebClient)sender);
             }
         }
 
-        void StopLoadImage()
+        void StopLoadImage(WebClient webClient)
         {
-            //выгружаем
+            //выгружаем клиент, завершивший загрузку, а не последний созданный
             webClient.DownloadDataCompleted -= WebClient_DownloadDataCompleted;
             webClient.DownloadProgressChanged -= WebClient_DownloadProgressChanged;
             webClient.Dispose();
@@ -540,14 +542,17 @@ namespace Reference_View
                 var deserializer = new BinaryFormatter { Binder = new DataBinder() };
                 try
                 { 
-                // Any failure while reading, including a rejected type from DataBinder, silently
-                // falls back to an empty Data, so a bad file resets the window state instead of
-                // raising.
+                // Any failure while reading, including a rejected type from DataBinder, is reported
+                // and keeps the current pictures and window state; the current picture is shown
+                // again because a drop has already reset the view.
                 data = (Data)deserializer.Deserialize(stream);
                 }
                 catch
                 {
-                    data = new Data();
+                    MessageBox.Show(this, "Не удалось открыть файл данных", "Reference View", MessageBoxButton.OK, MessageBoxImage.Error);
+                    if (data.Images.Count > 0)
+                        ShowImage(data.IndexImage);
+                    return;
                 }
             }
 
@@ -653,8 +658,7 @@ namespace Reference_View
             public double WinHeight { get; set; }
             public int IndexImage { get; set; }
             /// <summary>
-            /// Fields with initializers keep their defaults for new data; a file that fails to load
-            /// falls back to these values via new Data().
+            /// Fields with initializers keep their defaults for new data.
             /// </summary>
             public bool Top = true;
             public bool Lock = false;
