@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows; // class Window
 using System.Windows.Controls; // class Image
-using System.Windows.Media; // cffe ScaleTransform, TranslateTransform
+using System.Windows.Media; // class ScaleTransform, TranslateTransform
 
 using System.Windows.Media.Imaging; // class BitmapImage
 using System.Windows.Input; // class MouseWheelEventArgs, MouseEventArgs, DragEventArgs
