@@ -261,14 +261,14 @@ namespace Reference_View
 
             void AddImg(string urlImg)
             {
-                var byternd = File.ReadAllBytes(urlImg);
+                var fileBytes = File.ReadAllBytes(urlImg);
                 // Duplicates are detected by SHA-1 of the content, so the same picture dropped
                 // under another name or downloaded again is skipped. Every stored image is hashed
                 // again on each check.
-                if (data.Images.Where(i => hash(i.Byte) == hash(byternd)).FirstOrDefault() != null)
+                if (data.Images.Where(i => hash(i.Byte) == hash(fileBytes)).FirstOrDefault() != null)
                     return;
 
-                var imgRef = new ImageRef() { Byte = byternd, Position = new Point(0, 0), Zoom = new Point(1, 1), ImageThumb = ByteToImage(byternd) };
+                var imgRef = new ImageRef() { Byte = fileBytes, Position = new Point(0, 0), Zoom = new Point(1, 1), ImageThumb = ByteToImage(fileBytes) };
 
                 data.Images.Add(imgRef);
             }
